@@ -1,0 +1,6 @@
+namespace Scheduler;
+using System.Windows;
+
+public partial class App : Application
+{
+}
