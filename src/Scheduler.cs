@@ -42,7 +42,6 @@ using ObvaRo.Config;
 using ObvaRo.Macro;
 using ObvaRo.Scheduler.Logging;
 using ObvaRo.Scheduler.Options;
-using ObvaRo.ObvaRoList;
 using ObvaRo.ObvaRo4;
 using ObvaRo.ObvaRo4.StreamIO.X;
 using ObvaRo.ObvaRo4.StreamIO.USB;
