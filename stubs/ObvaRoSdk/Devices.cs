@@ -182,11 +182,12 @@ namespace ObvaRo.Util
 
         internal static ObvaRoDevice GetDevice(LocationInfo location)
         {
+            var key = location.GetUniqueKey();
             lock (devices)
             {
-                if (!devices.TryGetValue(location.GetUniqueKey(), out var device))
+                if (!devices.TryGetValue(key, out var device))
                 {
-                    devices[location.GetUniqueKey()] = device = location.CreateDevice();
+                    devices[key] = device = location.CreateDevice();
                 }
                 return device;
             }

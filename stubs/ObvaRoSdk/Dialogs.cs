@@ -41,12 +41,11 @@ namespace ObvaRo.ObvaRoGUI
             return button;
         }
 
-        internal static Button AddButton(Control parent, string text, EventHandler click)
+        internal static void AddButton(Control parent, string text, EventHandler click)
         {
             var button = new Button { Text = text };
             button.Click += click;
             parent.Controls.Add(button);
-            return button;
         }
     }
 }
