@@ -149,8 +149,7 @@ namespace ObvaRo.Scheduler
             }
 
             var repCount = RepeatCountBox.Value;
-            // A zero period with repeats would make the worker divide by zero when working out the
-            // next timeout.
+            // A zero period with repeats would leave the worker's timer firing once only.
             if (repCount > 1 || indefCheckBox.IsChecked.Value)
             {
                 // Need a +ve repeat period

@@ -74,8 +74,10 @@ namespace ObvaRo.Scheduler
 
         protected void UpdateTimer()
         {
-            // Missing start or zero remaining actions forces Completed before the enabled check.
-            if (action.StartDateTime == null || !action.RepeatIndefinitely && action.ActionCount == 0)
+            // Missing start, zero remaining actions or a zero period after the first run (the timer
+            // fires only once) forces Completed before the enabled check.
+            if (action.StartDateTime == null || !action.RepeatIndefinitely && action.ActionCount == 0
+                || this.WorkerState == WorkerStateEnum.DoingRepeat && action.RepeatPeriod.Ticks == 0)
             {
                 this.WorkerState = WorkerStateEnum.Completed; // Make sure it's been completed
             }
@@ -120,8 +122,7 @@ namespace ObvaRo.Scheduler
                     if (action.RemainingActionEvents > 1 || action.RepeatIndefinitely)
                     {
                         curRepInt = (long)this.action.RepeatPeriod.TotalMilliseconds;
-                        // curRepInt / 1000 is integer division, so 1500 ms is logged as 1.00s.
-                        repIntervalStr = String.Format("{0:F2}s", curRepInt / 1000);
+                        repIntervalStr = String.Format("{0:F2}s", curRepInt / 1000.0);
                     }
                     // The due time is re-armed only in BeforeFirstEvent; in DoingRepeat the timer
                     // keeps its periodic interval and only nextTimeout is refreshed.

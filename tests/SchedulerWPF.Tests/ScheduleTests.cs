@@ -28,8 +28,12 @@ namespace ObvaRo.Scheduler.Tests
             Assert.Equal(0, action.ActionCount);
             Assert.Null(worker.NextTimeout());
             worker.DoTimerAction(null);
+            // A loaded file may hold repeats with a zero period: the timer fires once only.
+            var loaded = new ScheduledActionWorker(new ScheduledAction { Name = "Loaded", Enabled = true, MacroName = "fade", ActionCount = 3, StartDateTime = DateTime.Now.AddHours(1) }, state);
+            loaded.DoTimerAction(null);
+            loaded.DoTimerAction(null);
 
-            Assert.Equal(new[] { signal, signal }, device.GetObvaRo().OutputSignals);
+            Assert.Equal(new[] { signal, signal, signal }, device.GetObvaRo().OutputSignals);
             Assert.Equal(2, done.Count);
             Assert.All(done, d => Assert.Null(d.Exception));
         }
