@@ -26,6 +26,8 @@ namespace ObvaRo.Scheduler
                     newKey.SetValue(s, oldKey.GetValue(s));
                 }
             }
+            newKey.Close();
+            oldKey.Close();
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ObvaRo\Schedular");
         }
     }

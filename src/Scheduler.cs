@@ -215,13 +215,16 @@ namespace ObvaRo.Scheduler
         }
 
         /// <summary>
-        /// Raised for exceptions on non-UI threads. The box is modal on the UI thread, and the
-        /// application then shuts down.
+        /// Raised for exceptions on non-UI threads. The box is shown modal on the UI thread, which
+        /// the raising thread waits for, and the application then shuts down there.
         /// </summary>
         protected void CurrentDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            ShowDialogExceptionBox(UHANDLED_ERR_MSG + ": ", (Exception)e.ExceptionObject);
-            CloseApplication();
+            Dispatcher.Invoke(new Action(() =>
+            {
+                ShowDialogExceptionBox(UHANDLED_ERR_MSG + ": ", (Exception)e.ExceptionObject);
+                CloseApplication();
+            }));
         }
 
         /// <summary>
@@ -406,10 +409,12 @@ namespace ObvaRo.Scheduler
             var ser = new XmlSerializer(typeof(SchedulerState));
             lock (this)
             {
-                StreamWriter writer = new StreamWriter(fi.FullName);
-                ser.Serialize(writer, appState);
-                writer.Flush();
-                writer.Close();
+                using (StreamWriter writer = new StreamWriter(fi.FullName))
+                {
+                    ser.Serialize(writer, appState);
+                    writer.Flush();
+                    writer.Close();
+                }
             }
         }
 

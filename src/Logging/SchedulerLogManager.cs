@@ -67,8 +67,9 @@ namespace ObvaRo.Scheduler.Logging {
 				return;
 			}
 
-			// The target and rule are built once and reused after a stop. A LogFilename changed
-			// later does not reach an existing target.
+			// The target is built once and reused after a stop. A LogFilename changed later does
+			// not reach an existing target. The rule is rebuilt with the current level, as a
+			// level set while it was out of the configuration never reached it.
 			if (fileTarget == null) {
 				fileTarget = new FileTarget {
 					FileName = options.LogFilename,
@@ -76,9 +77,7 @@ namespace ObvaRo.Scheduler.Logging {
 				};
 			}
 
-			if (fileLogRule == null) {
-				fileLogRule = new NLog.Config.LoggingRule("*", this.defaultLogLevel, fileTarget);
-			}
+			fileLogRule = new NLog.Config.LoggingRule("*", this.defaultLogLevel, fileTarget);
 
 			LoggingConfiguration config = LogManager.Configuration;
 			config.AddTarget("file", fileTarget);
@@ -113,8 +112,8 @@ namespace ObvaRo.Scheduler.Logging {
 			}
 
 			logWindowTarget.Layout = logMessageLayout;
-			// The window rule is recreated on every start with the current level. That differs
-			// from the file rule, which is cached.
+			// The window rule is recreated on every start with the current level, like the file
+			// rule.
 			logWindowLoggingRule = new LoggingRule("*", this.defaultLogLevel, logWindowTarget);
 
 			LoggingConfiguration config = LogManager.Configuration;
