@@ -413,7 +413,6 @@ namespace ObvaRo.Scheduler
                 {
                     ser.Serialize(writer, appState);
                     writer.Flush();
-                    writer.Close();
                 }
             }
         }
