@@ -36,15 +36,15 @@ namespace ObvaRo.Scheduler
         {
             this.action = action;
             this.schedulerState = schedulerState;
-            // The timer is created stopped (-1, -1) and only armed by SetupWorker.
+            // The timer is created stopped and only armed by SetupWorker.
             this.timer = new Timer(this.DoTimerAction);
-            this.timer.Change(-1, -1);
+            this.timer.Change(Timeout.Infinite, Timeout.Infinite);
             this.WorkerState = WorkerStateEnum.BeforeFirstEvent;
         }
 
 	    public void Dispose()
 	    {
-            this.timer.Change(-1, -1);
+            this.timer.Change(Timeout.Infinite, Timeout.Infinite);
             this.timer.Dispose();
 	    }
         
@@ -83,7 +83,7 @@ namespace ObvaRo.Scheduler
             }
             if (!action.Enabled)
             {
-                this.timer.Change(-1, -1);
+                this.timer.Change(Timeout.Infinite, Timeout.Infinite);
                 return;
             }
             switch (this.WorkerState)
@@ -116,9 +116,9 @@ namespace ObvaRo.Scheduler
                     // e.g. start 10:00, period 15 min, now 10:40 gives 10:45.
                     var nt = CalculateFirstTimeForEvent(this.action.StartDateTime.Value, this.action.RepeatPeriod);
                     this.nextTimeout = nt;
-                    var curRepInt = -1L;
+                    long curRepInt = Timeout.Infinite;
                     string repIntervalStr = "Not used";
-                    // With one action left the period is -1, so the timer fires once and stops.
+                    // With one action left there is no period, so the timer fires once and stops.
                     if (action.RemainingActionEvents > 1 || action.RepeatIndefinitely)
                     {
                         curRepInt = (long)this.action.RepeatPeriod.TotalMilliseconds;
@@ -134,7 +134,7 @@ namespace ObvaRo.Scheduler
                     break;
                 case WorkerStateEnum.Completed:
                     logger.Debug("[{0}] Timer stopped.", this.action.Name);
-                    this.timer.Change(-1, -1);
+                    this.timer.Change(Timeout.Infinite, Timeout.Infinite);
                     break;
             }
         }
