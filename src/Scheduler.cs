@@ -290,11 +290,11 @@ namespace ObvaRo.Scheduler
 
             var ser = new XmlSerializer(typeof(SchedulerState));
             var fs = new FileStream(fi.FullName, FileMode.Open);
-            // ac is set when duplicate names were renamed. engaged is set when committing an
-            // action changed its Enabled flag. Either one means the file on disk no longer matches
-            // memory, so it is saved again.
-            bool ac = false;
-            bool engaged = false;
+            // namesChanged is set when duplicate names were renamed. enabledChanged is set when
+            // committing an action changed its Enabled flag. Either one means the file on disk no
+            // longer matches memory, so it is saved again.
+            bool namesChanged = false;
+            bool enabledChanged = false;
             try
             {
                 // Old actions are removed and disposed before the new state replaces appState, so
@@ -316,7 +316,7 @@ namespace ObvaRo.Scheduler
 
                 if (appState != null)
                 {
-                    ac = CheckActionNamesUnique(appState);
+                    namesChanged = CheckActionNamesUnique(appState);
                     // List rows are added in name order. The order inside appState itself is
                     // unchanged.
                     foreach (var ssa in appState.Actions.OrderBy(sa => sa.Name))
@@ -332,7 +332,7 @@ namespace ObvaRo.Scheduler
                         // Committing can change ssa.Enabled, which is compared with the value read
                         // from the file just above.
                         ssa.CommitToWorker(false);
-                        if (ssa.Enabled != enabled) engaged = true;
+                        if (ssa.Enabled != enabled) enabledChanged = true;
                     }
                 }
             }
@@ -340,7 +340,7 @@ namespace ObvaRo.Scheduler
             {
                 logger.Info("Have opened Scheduler file {0}", fi.FullName);
                 fs.Close();
-                if (ac || engaged) SaveState();
+                if (namesChanged || enabledChanged) SaveState();
                 if (appState == null) NewState();
             }
         }
