@@ -67,7 +67,7 @@ namespace ObvaRo.Scheduler
             macroComboBox.Items.Add("");
             foreach (var m in macros)
             {
-                macroComboBox.Items.Add((m).Name); // return the name of this macro                
+                macroComboBox.Items.Add(m.Name);
             }
             macroComboBox.SelectedItem = scheduledAction.MacroName;
         }

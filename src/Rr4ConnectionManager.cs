@@ -54,7 +54,7 @@ namespace ObvaRo.Scheduler
             // X devices do not expose IObvaRo4 directly, so they are wrapped through
             // ObvaRoX.GetInstance.
             var rr4 = irNbOp.GetObvaRo() as IObvaRo4;
-            if (Equals(null, rr4))
+            if (rr4 == null)
             {
                 var rrxDevice = irNbOp.GetObvaRo() as ObvaRoXUsbDevice;
                 if (rrxDevice != null)

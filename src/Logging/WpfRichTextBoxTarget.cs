@@ -33,11 +33,11 @@ namespace ObvaRo.Scheduler.Logging {
 			logOutputRichTextBox.Dispatcher.Invoke(() => {
 				// An empty range at the document end, so the text is appended and only that new
 				// text gets the brush and weight.
-				System.Windows.Documents.TextRange rangeOfText1 = new System.Windows.Documents.TextRange(logOutputRichTextBox.Document.ContentEnd, logOutputRichTextBox.Document.ContentEnd);
-				rangeOfText1.Text = message + "\n";
+				System.Windows.Documents.TextRange appendedText = new System.Windows.Documents.TextRange(logOutputRichTextBox.Document.ContentEnd, logOutputRichTextBox.Document.ContentEnd);
+				appendedText.Text = message + "\n";
 
-				rangeOfText1.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, brush);
-				rangeOfText1.ApplyPropertyValue(System.Windows.Documents.TextElement.FontWeightProperty, System.Windows.FontWeights.Regular);
+				appendedText.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, brush);
+				appendedText.ApplyPropertyValue(System.Windows.Documents.TextElement.FontWeightProperty, System.Windows.FontWeights.Regular);
 			}
 			);
 		}

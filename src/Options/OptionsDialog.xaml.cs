@@ -77,8 +77,7 @@ namespace ObvaRo.Scheduler.Options {
 			if (fdlg.ShowDialog() != true) {
 				return;
 			}
-			string filename		= fdlg.FileName;
-			logFilenameTextBox.Text = filename;
+			logFilenameTextBox.Text = fdlg.FileName;
 		}
 
 	}
